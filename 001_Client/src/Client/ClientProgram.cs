@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using Shared;
@@ -16,6 +17,8 @@ namespace Client
 			while ( mutex.WaitOne( 200, false ) )
 			{
 				mutex.ReleaseMutex();
+				// Mono keeps named mutexes inside one process: the server is up once its last WCF host listens
+				try { new TcpClient( "localhost", 8084 ).Close(); break; } catch ( SocketException ) { Thread.Sleep( 200 ); }
 			}
 
 			// Simple call

@@ -87,7 +87,7 @@ namespace Shared {
   }
 
 
-  [ServiceContract(Session = true)]
+  [ServiceContract(SessionMode = SessionMode.Required)]
   public interface IMySessionBoundObject {
     [OperationContract]
     string GetCurrentValue();

@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.Runtime.Serialization;
+
+
+namespace Shared {
+  /// <summary>
+  /// Writes and reads the operation's messages with a DataContractSerializer that preserves object references,
+  /// on the client and on the service alike.
+  /// </summary>
+  public class PreserveReferencesOperationBehavior : IOperationBehavior, IClientMessageFormatter, IDispatchMessageFormatter {
+    private readonly OperationDescription _description;
+    private readonly DataContractSerializer _serializer;
+
+    public PreserveReferencesOperationBehavior(OperationDescription description) {
+      _description = description;
+      Type[] knownTypes = description.Messages.SelectMany(m => m.Body.Parts.Cast<MessagePartDescription>()
+        .Concat(new[] { m.Body.ReturnValue })).Where(p => p != null && p.Type != typeof(void)).Select(p => p.Type).ToArray();
+      _serializer = new DataContractSerializer(typeof(object[]), knownTypes, int.MaxValue, false, true, null);
+    }
+
+    public void AddBindingParameters(OperationDescription description, BindingParameterCollection parameters) {
+    }
+    public void ApplyClientBehavior(OperationDescription description, ClientOperation proxy) {
+      proxy.Formatter = this;
+    }
+    public void ApplyDispatchBehavior(OperationDescription description, DispatchOperation dispatch) {
+      dispatch.Formatter = this;
+    }
+    public void Validate(OperationDescription description) {
+    }
+
+    public Message SerializeRequest(MessageVersion version, object[] parameters) {
+      return Message.CreateMessage(version, _description.Messages[0].Action, parameters, _serializer);
+    }
+    public void DeserializeRequest(Message message, object[] parameters) {
+      message.GetBody<object[]>(_serializer).CopyTo(parameters, 0);
+    }
+    public Message SerializeReply(MessageVersion version, object[] parameters, object result) {
+      return Message.CreateMessage(version, _description.Messages[1].Action, new object[] { result }, _serializer);
+    }
+    public object DeserializeReply(Message message, object[] parameters) {
+      return message.GetBody<object[]>(_serializer)[0];
+    }
+  }
+}
