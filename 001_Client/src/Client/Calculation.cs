@@ -27,7 +27,7 @@ namespace Client
 		public void CalculationCompleted(decimal lifetimeValue)
 		{
 			Console.WriteLine("Lifetime value is {0}.", lifetimeValue);
-			((ICommunicationObject)_calc).Close();
+			((ICommunicationObject)_calc).BeginClose(null, null);
 		}
 
 		#endregion

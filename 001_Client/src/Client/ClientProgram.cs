@@ -25,6 +25,7 @@ namespace Client
 			CallSimpleServiceWithRemoting();
 			CallSimpleServiceWithWCF();
 			CallSimpleServiceWithReferencePreservation();
+			CallExceptionMethod();
 			Console.WriteLine();
 
 			// Relation with same lifetime management

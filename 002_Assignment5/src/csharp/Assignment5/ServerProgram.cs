@@ -147,12 +147,11 @@ namespace Server
         public EndpointAddress10 GetInstanceAddress()
         {
             Console.WriteLine("GetInstanceAddress");
-            IClientChannel channel = (IClientChannel) _fact.CreateChannel();
-            return EndpointAddress10.FromEndpointAddress(channel.RemoteAddress);
+            return EndpointAddress10.FromEndpointAddress(_fact.Endpoint.Address);
         }
 	}
 	
-	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+	[ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
 	public class MySessionBoundObject : MarshalByRefObject, IMySessionBoundObject
 	{
 		private string _value;
