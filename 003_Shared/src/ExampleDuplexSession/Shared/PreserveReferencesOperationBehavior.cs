@@ -17,8 +17,7 @@ namespace Shared {
 
     public PreserveReferencesOperationBehavior(OperationDescription description) {
       _description = description;
-      Type[] knownTypes = description.Messages.SelectMany(m => m.Body.Parts.Cast<MessagePartDescription>()
-        .Concat(new[] { m.Body.ReturnValue })).Where(p => p != null && p.Type != typeof(void)).Select(p => p.Type).ToArray();
+      Type[] knownTypes = description.Messages.SelectMany(m => m.Body.Parts).Select(p => p.Type).ToArray();
       _serializer = new DataContractSerializer(typeof(object[]), knownTypes, int.MaxValue, false, true, null);
     }
 
