@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
@@ -17,7 +18,8 @@ namespace Shared {
 
     public PreserveReferencesOperationBehavior(OperationDescription description) {
       _description = description;
-      Type[] knownTypes = description.Messages.SelectMany(m => m.Body.Parts).Select(p => p.Type).ToArray();
+      Type[] knownTypes = description.Messages.SelectMany(m => m.Body.Parts.Concat(new[] { m.Body.ReturnValue }))
+        .Where(p => p != null && p.Type != typeof(void)).Select(p => p.Type).ToArray();
       _serializer = new DataContractSerializer(typeof(object[]), knownTypes, int.MaxValue, false, true, null);
     }
 
@@ -33,16 +35,25 @@ namespace Shared {
     }
 
     public Message SerializeRequest(MessageVersion version, object[] parameters) {
+      // Mono hands the client every argument of the method; the request carries the in and ref ones
+      if (parameters.Length > _description.Messages[0].Body.Parts.Count)
+        parameters = parameters.Where((p, i) => !_description.SyncMethod.GetParameters()[i].IsOut).ToArray();
       return Message.CreateMessage(version, _description.Messages[0].Action, parameters, _serializer);
     }
     public void DeserializeRequest(Message message, object[] parameters) {
       message.GetBody<object[]>(_serializer).CopyTo(parameters, 0);
     }
     public Message SerializeReply(MessageVersion version, object[] parameters, object result) {
-      return Message.CreateMessage(version, _description.Messages[1].Action, new object[] { result }, _serializer);
+      return Message.CreateMessage(version, _description.Messages[1].Action, new[] { result }.Concat(parameters).ToArray(), _serializer);
     }
     public object DeserializeReply(Message message, object[] parameters) {
-      return message.GetBody<object[]>(_serializer)[0];
+      object[] body = message.GetBody<object[]>(_serializer);
+      // The return value comes first, then the out and ref values: .NET hands the client only those, Mono every argument
+      ParameterInfo[] arguments = _description.SyncMethod?.GetParameters();
+      for (int i = 0, next = 1; i < parameters.Length; i++)
+        if (parameters.Length == body.Length - 1 || arguments[i].IsOut || arguments[i].ParameterType.IsByRef)
+          parameters[i] = body[next++];
+      return body[0];
     }
   }
 }
