@@ -15,12 +15,14 @@ namespace Shared {
   public class PreserveReferencesOperationBehavior : IOperationBehavior, IClientMessageFormatter, IDispatchMessageFormatter {
     private readonly OperationDescription _description;
     private readonly DataContractSerializer _serializer;
+    private readonly ParameterInfo[] _arguments;
 
     public PreserveReferencesOperationBehavior(OperationDescription description) {
       _description = description;
       Type[] knownTypes = description.Messages.SelectMany(m => m.Body.Parts.Concat(new[] { m.Body.ReturnValue }))
         .Where(p => p != null && p.Type != typeof(void)).Select(p => p.Type).ToArray();
       _serializer = new DataContractSerializer(typeof(object[]), knownTypes, int.MaxValue, false, true, null);
+      _arguments = description.SyncMethod?.GetParameters();
     }
 
     public void AddBindingParameters(OperationDescription description, BindingParameterCollection parameters) {
@@ -37,7 +39,7 @@ namespace Shared {
     public Message SerializeRequest(MessageVersion version, object[] parameters) {
       // Mono hands the client every argument of the method; the request carries the in and ref ones
       if (parameters.Length > _description.Messages[0].Body.Parts.Count)
-        parameters = parameters.Where((p, i) => !_description.SyncMethod.GetParameters()[i].IsOut).ToArray();
+        parameters = parameters.Where((p, i) => !_arguments[i].IsOut).ToArray();
       return Message.CreateMessage(version, _description.Messages[0].Action, parameters, _serializer);
     }
     public void DeserializeRequest(Message message, object[] parameters) {
@@ -49,9 +51,8 @@ namespace Shared {
     public object DeserializeReply(Message message, object[] parameters) {
       object[] body = message.GetBody<object[]>(_serializer);
       // The return value comes first, then the out and ref values: .NET hands the client only those, Mono every argument
-      ParameterInfo[] arguments = _description.SyncMethod?.GetParameters();
       for (int i = 0, next = 1; i < parameters.Length; i++)
-        if (parameters.Length == body.Length - 1 || arguments[i].IsOut || arguments[i].ParameterType.IsByRef)
+        if (parameters.Length == body.Length - 1 || _arguments[i].IsOut || _arguments[i].ParameterType.IsByRef)
           parameters[i] = body[next++];
       return body[0];
     }
