@@ -11,7 +11,7 @@ namespace Client
 		public void CalculateLifetimeValue(int customerID)
 		{
 			// Register the callback class with the server so the server knows to send back messages.
-			DuplexChannelFactory<ICustomerCalculation> factory = new DuplexChannelFactory<ICustomerCalculation>((object)this, "customercalculation");
+			DuplexChannelFactory<ICustomerCalculation> factory = new DuplexChannelFactory<ICustomerCalculation>(this, "customercalculation");
 			Console.WriteLine("Starting customer calculation");
 			_calc = factory.CreateChannel();
 			_calc.CalculateLifetimeValue(customerID);

@@ -70,7 +70,7 @@ namespace Server
         {
             Console.WriteLine("Storing customer ...");
 
-            if ((object)cust.DefaultBillingAddress == (object)cust.DefaultDeliveryAddress)
+            if (cust.DefaultBillingAddress == cust.DefaultDeliveryAddress)
             {
                 Console.WriteLine("Both addresses refer to the same Address object");
             }
@@ -91,7 +91,7 @@ namespace Server
         {
             Console.WriteLine("Storing customer ...");
 
-            if ((object)cust.DefaultBillingAddress == (object)cust.DefaultDeliveryAddress)
+            if (cust.DefaultBillingAddress == cust.DefaultDeliveryAddress)
             {
                 Console.WriteLine("Both addresses refer to the same Address object");
             }
