@@ -46,12 +46,10 @@ namespace Shared {
     public void AddBindingParameters(OperationDescription description, BindingParameterCollection parameters) {
     }
     public void ApplyClientBehavior(OperationDescription description, System.ServiceModel.Dispatcher.ClientOperation proxy) {
-      IOperationBehavior iOperationBehavior = new PreserveReferencesOperationBehavior(description);
-      iOperationBehavior.ApplyClientBehavior(description, proxy);
+      new PreserveReferencesOperationBehavior(description).ApplyClientBehavior(description, proxy);
     }
     public void ApplyDispatchBehavior(OperationDescription description, DispatchOperation dispatch) {
-      IOperationBehavior iOperationBehavior = new PreserveReferencesOperationBehavior(description);
-      iOperationBehavior.ApplyDispatchBehavior(description, dispatch);
+      new PreserveReferencesOperationBehavior(description).ApplyDispatchBehavior(description, dispatch);
     }
     public void Validate(OperationDescription description) {
     }
