@@ -115,8 +115,8 @@ namespace Client
 
         private static void CallRemoteObjectWithWCFWithFactory()
         {
-            ChannelFactory<IRemoteFactory> fooFactory = new ChannelFactory<IRemoteFactory>("factory");
-            IRemoteFactory factory = fooFactory.CreateChannel();
+            ChannelFactory<IRemoteFactory> channelFactory = new ChannelFactory<IRemoteFactory>("factory");
+            IRemoteFactory factory = channelFactory.CreateChannel();
             EndpointAddress10 address1 = factory.GetInstanceAddress();
             EndpointAddress10 address2 = factory.GetInstanceAddress();
 
